@@ -15,6 +15,10 @@ namespace PrecastQuote.Setup
         public const string Publisher = "Northwind Building Materials Ltd.";
         public const string SupportEmail = "sales@vendor.example";
         public const string UatOnlyUser = "";
+        /// <summary>
+        /// Label of the trial button on the installed application's first-run activation screen.
+        /// </summary>
+        public const string TrialLabel = "Demoyu Başlat";
 
         public const string TermsVersion = "2026-10-v1";
         public const string TermsApprovalRef = "Kemal’in 19.10.2026 tarihli bildirimi";

@@ -83,7 +83,7 @@ namespace PrecastQuote.Setup
             AutoScaleMode = AutoScaleMode.Dpi;
 
             Text = "PrecastQuote Kurulumu" + (BuildInfo.TermsApproved ? "" : " [PROTOTİP]") +
-                (String.IsNullOrEmpty(BuildInfo.Channel) ? "" : " [yalnız " + BuildInfo.Channel + "]");
+                (String.IsNullOrEmpty(BuildInfo.UatOnlyUser) ? "" : " [yalnız " + BuildInfo.UatOnlyUser + "]");
             Name = "PrecastQuoteInstaller";
             ClientSize = new Size(640, 440);
             FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -204,7 +204,7 @@ namespace PrecastQuote.Setup
             title.Name = "lblProduct";
             header.Controls.Add(title);
 
-            Label sub = NewLabel("Sürüm " + BuildInfo.VersionDisplay + "  ·  " + BuildInfo.PublisherName, 96, 48, 480, 24, 9F, FontStyle.Regular, Muted);
+            Label sub = NewLabel("Sürüm " + BuildInfo.Version + "  ·  " + BuildInfo.Publisher, 96, 48, 480, 24, 9F, FontStyle.Regular, Muted);
             sub.Name = "lblVersionPublisher";
             header.Controls.Add(sub);
 
@@ -220,8 +220,8 @@ namespace PrecastQuote.Setup
             string root = InstallEngine.InstallRoot();
 
             StringBuilder body = new StringBuilder();
-            body.AppendLine("Yayıncı: " + BuildInfo.PublisherName);
-            body.AppendLine("Sürüm: " + BuildInfo.VersionDisplay);
+            body.AppendLine("Yayıncı: " + BuildInfo.Publisher);
+            body.AppendLine("Sürüm: " + BuildInfo.Version);
             body.AppendLine();
             body.AppendLine("PrecastQuote yalnızca bu kullanıcı hesabına kurulur; yönetici izni gerekmez.");
             body.AppendLine("Kurulum konumu: " + root);
@@ -367,7 +367,7 @@ namespace PrecastQuote.Setup
             lblDoneText.Location = new Point(28, 58);
             lblDoneText.Size = new Size(584, 110);
             lblDoneText.Font = new Font("Segoe UI", 10F, FontStyle.Regular);
-            lblDoneText.Text = "PrecastQuote " + BuildInfo.VersionDisplay + " bu kullanıcı hesabına kuruldu." +
+            lblDoneText.Text = "PrecastQuote " + BuildInfo.Version + " bu kullanıcı hesabına kuruldu." +
                 "\r\n\r\nUygulamayı şimdi açabilirsiniz. İlk açılışta etkinleştirme ekranı gelir: \"" +
                 BuildInfo.TrialLabel + "\" ile demoyu başlatabilir veya mevcut lisans dosyanızı seçebilirsiniz.";
             pageDone.Controls.Add(lblDoneText);
@@ -635,7 +635,7 @@ namespace PrecastQuote.Setup
             lblErrorSummary.Text = result.Summary;
 
             StringBuilder detail = new StringBuilder();
-            detail.AppendLine("Aşama: " + result.Stage + "   Sürüm: " + BuildInfo.VersionDisplay);
+            detail.AppendLine("Aşama: " + result.Stage + "   Sürüm: " + BuildInfo.Version);
             if (!String.IsNullOrEmpty(result.Detail))
             {
                 detail.AppendLine(result.Detail);
