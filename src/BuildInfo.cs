@@ -35,6 +35,6 @@ namespace PrecastQuote.Setup
         /// Entries pair by index with PayloadFiles, so both arrays must keep the same length and
         /// order when a file is added or removed.
         /// </summary>
-        public static readonly string[] PayloadSha256 = new string[] { "aada9a1062410ea1c9e6013932af0df6ad7835c38a8dea48db955c3f41556ace", "831a9080286abfe475641d2439ebdc88aff52f7d59abcd9777a5d5a4c30799f4", "2ea5fee190b7adcb71d3b009422396c4b5aef276b462db47297f8d3e5f2c03cb" };
+        public static readonly string[] PayloadSha256 = new string[] { "34b33f7dde45a885c57ba2d463b5b1781d493491e2ad8b556f3286b04f59475f", "03462bcf253753df11580e508dbee94a89d6c6fae1dadd6545a61a7a44abd052", "e9a9c6a0c993540f47b9ec2ede7d4aeae8fad783a549df6a0c6f656b949fdbfc" };
     }
 }
