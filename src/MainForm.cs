@@ -462,6 +462,8 @@ namespace PrecastQuote.Setup
                 }
             }
 
+            // The progress page disables Cancel, so every other page enables it again.
+            btnCancel.Enabled = true;
             if (page == pageWelcome)
             {
                 Place(btnNext, btnCancel);

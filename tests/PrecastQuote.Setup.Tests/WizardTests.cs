@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -65,6 +68,34 @@ namespace PrecastQuote.Setup.Tests
                 Wizard.Click(form, "btnBack");
                 Wizard.Click(form, "btnNext");
                 Assert.False(install.Enabled);
+            }
+        }
+
+        [Fact]
+        public void CancelledRunReturnsToTermsWithCancelEnabled()
+        {
+            using (TestProfile profile = new TestProfile())
+            using (MainForm form = Wizard.Open())
+            {
+                InstallEngine engine = (InstallEngine)typeof(MainForm)
+                    .GetField("engine", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                engine.RequestCancel();
+                Wizard.Click(form, "btnNext");
+                Wizard.Find<CheckBox>(form, "chkAccept").Checked = true;
+                Wizard.Click(form, "btnInstall");
+
+                Panel terms = Wizard.Find<Panel>(form, "pageTerms");
+                DateTime deadline = DateTime.UtcNow.AddSeconds(60);
+                while (!terms.Visible && DateTime.UtcNow < deadline)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(20);
+                }
+                Assert.True(terms.Visible);
+                Assert.True(Wizard.Find<Button>(form, "btnInstall").Enabled);
+                Assert.True(Wizard.Find<Button>(form, "btnCancel").Enabled);
+                Wizard.Click(form, "btnBack");
+                Assert.True(Wizard.Find<Button>(form, "btnCancel").Enabled);
             }
         }
     }
