@@ -67,17 +67,19 @@ namespace PrecastQuote.Setup.Tests
             return WaitForEnd(form);
         }
 
+        /// <summary>A run ends on the done or error page, or back on the terms page when cancelled.</summary>
         public static Panel WaitForEnd(MainForm form)
         {
             Panel done = Find<Panel>(form, "pageDone");
             Panel error = Find<Panel>(form, "pageError");
+            Panel terms = Find<Panel>(form, "pageTerms");
             DateTime deadline = DateTime.UtcNow.AddSeconds(60);
-            while (!done.Visible && !error.Visible && DateTime.UtcNow < deadline)
+            while (!done.Visible && !error.Visible && !terms.Visible && DateTime.UtcNow < deadline)
             {
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
-            return done.Visible ? done : error.Visible ? error : null;
+            return done.Visible ? done : error.Visible ? error : terms.Visible ? terms : null;
         }
     }
 }

@@ -1,7 +1,5 @@
-using System;
 using System.IO;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -80,18 +78,7 @@ namespace PrecastQuote.Setup.Tests
                 InstallEngine engine = (InstallEngine)typeof(MainForm)
                     .GetField("engine", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
                 engine.RequestCancel();
-                Wizard.Click(form, "btnNext");
-                Wizard.Find<CheckBox>(form, "chkAccept").Checked = true;
-                Wizard.Click(form, "btnInstall");
-
-                Panel terms = Wizard.Find<Panel>(form, "pageTerms");
-                DateTime deadline = DateTime.UtcNow.AddSeconds(60);
-                while (!terms.Visible && DateTime.UtcNow < deadline)
-                {
-                    Application.DoEvents();
-                    Thread.Sleep(20);
-                }
-                Assert.True(terms.Visible);
+                Assert.Equal("pageTerms", Wizard.Install(form).Name);
                 Assert.True(Wizard.Find<Button>(form, "btnInstall").Enabled);
                 Assert.True(Wizard.Find<Button>(form, "btnCancel").Enabled);
                 Wizard.Click(form, "btnBack");
