@@ -1,22 +1,45 @@
-using System.Reflection.Emit;
-using System.Security.Cryptography;
-using System.Security.Principal;
+using System;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace PrecastQuote.Setup
 {
-    /// <summary>
-    /// Outcome of one install run; Stage names where it stopped when Success is false.
-    /// </summary>
-    internal sealed class InstallResult
+    internal static class Program
     {
-        public bool Success;
-        public Stage Stage;
-        public string Summary;
-        public string Detail;
-        public int ExitCode;
-        public bool Cancelled;
-        public bool CanRetry;
-        public string Notes;
+        [STAThread]
+        private static int Main()
+        {
+            bool createdNew;
+            // The Local\ prefix scopes the mutex to the current logon session. This matches a
+            // per-user install, so another user's session can still run its own setup.
+            using (Mutex single = new Mutex(true, @"Local\PrecastQuoteSetupBootstrapper", out createdNew))
+            {
+                if (!createdNew)
+                {
+                    MessageBox.Show("PrecastQuote kurulumu zaten çalışıyor.", "PrecastQuote Kurulumu", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    // A second instance exits with 0 after the notice, so it is not treated as a
+                    // failure.
+                    return 0;
+                }
+
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                Application.Run(new MainForm());
+                return 0;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The order of the values follows the install sequence. MainForm reacts specifically to
+    /// Extract, Install and Verify.
+    /// </summary>
+    internal enum Stage
+    {
+        Precheck,
+        Extract,
+        Install,
+        Verify,
+        Done
     }
 }
