@@ -73,7 +73,7 @@ namespace PrecastQuote.Setup
         /// </summary>
         public static string CheckAllowedAccount()
         {
-            string allowed = "";
+            string allowed = BuildInfo.UatOnlyUser;
             if (string.IsNullOrEmpty(allowed)) return null;   // gate disabled for the release build
 
             string user = CurrentUserName();
@@ -191,7 +191,7 @@ namespace PrecastQuote.Setup
 
         private InstallResult RunCore(Action<Stage, string> onStage, Action<int> onExtractPercent)
         {
-            log.Log("Kurulum başladı. Sürüm 1.0.0-rc.96, kök " + InstallRoot());
+            log.Log("Kurulum başladı. Sürüm " + BuildInfo.Version + ", kök " + InstallRoot());
 
             onStage(Stage.Precheck, "Ön kontroller yapılıyor");
             // Account gate — see CheckAllowedAccount. Runs before every other check and before any
@@ -490,7 +490,7 @@ namespace PrecastQuote.Setup
 
             string updateTarget = Path.Combine(expectedRoot, "Update.exe");
             string currentExe = Path.Combine(expectedRoot, "PrecastQuote.exe");
-            string appExe = Path.Combine(expectedRoot, "app-1.0.0-rc96", "PrecastQuote.exe");
+            string appExe = Path.Combine(expectedRoot, "app-" + BuildInfo.SquirrelVersion, "PrecastQuote.exe");
             // All three files must exist. The root launcher, the root Update.exe and this
             // release's versioned app folder together show the install finished.
             if (!File.Exists(updateTarget) || !File.Exists(currentExe) || !File.Exists(appExe))
