@@ -364,13 +364,13 @@ namespace PrecastQuote.Setup
                     { return File.GetLastWriteTimeUtc(y).CompareTo(File.GetLastWriteTimeUtc(x)); });
                 // The last matching line in the newest log wins, so the most recent install
                 // attempt decides.
-                string what = null;
+                string root = null;
                 foreach (string line in File.ReadAllLines(logs[0]))
                 {
                     int i = line.IndexOf("About to install to:", StringComparison.Ordinal);
-                    if (i >= 0) { what = line.Substring(i + "About to install to:".Length).Trim(); }
+                    if (i >= 0) { root = line.Substring(i + "About to install to:".Length).Trim(); }
                 }
-                return what;
+                return root;
             }
             catch (Exception) { return null; }
         }
@@ -710,8 +710,8 @@ namespace PrecastQuote.Setup
 
             long read = 0;
             int lastPct = -1;
-            long releasesWritten = 0;
-            string releasesSha1 = null;
+            long nupkgSize = 0;
+            string nupkgSha1 = null;
             byte[] buffer = new byte[1048576];
             for (int i = 0; i < names.Length; i++)
             {
@@ -781,8 +781,8 @@ namespace PrecastQuote.Setup
                     if (isNupkg)
                     {
                         sha1.TransformFinalBlock(new byte[0], 0, 0);
-                        releasesSha1 = BitConverter.ToString(sha1.Hash).Replace("-", "").ToLowerInvariant();
-                        releasesWritten = written;
+                        nupkgSha1 = BitConverter.ToString(sha1.Hash).Replace("-", "").ToLowerInvariant();
+                        nupkgSize = written;
                     }
                     log.Log("Çıkarıldı ve doğrulandı: " + names[i]);
                 }
@@ -800,16 +800,16 @@ namespace PrecastQuote.Setup
                     "şey çalıştırılmadı. Kurulum dosyasını yeniden indirin.",
                     "Update.exe MZ başlığı yok.", -1, false);
             }
-            // This must run after the loop, because releasesWritten and releasesSha1 are only set
+            // This must run after the loop, because nupkgSize and nupkgSha1 are only set
             // once the nupkg has been hashed.
-            string releasesError = ValidateReleases(Path.Combine(workDir, "RELEASES"), releasesWritten, releasesSha1);
+            string releasesError = ValidateReleases(Path.Combine(workDir, "RELEASES"), nupkgSize, nupkgSha1);
             if (releasesError != null)
             {
                 return Fail(Stage.Extract, "Kurulum paketinin RELEASES kaydı tutarsız. Hiçbir şey " +
                     "çalıştırılmadı. Kurulum dosyasını yeniden indirin.",
                     releasesError, -1, false);
             }
-            log.Log("RELEASES tutarlı: " + NupkgName() + " " + releasesWritten + " bayt");
+            log.Log("RELEASES tutarlı: " + NupkgName() + " " + nupkgSize + " bayt");
             return null;
         }
 
@@ -827,28 +827,28 @@ namespace PrecastQuote.Setup
             object capturedSync = new object();
             log.Log("Çalıştırılıyor: Update.exe " + psi.Arguments);
 
-            using (Process owner = new Process())
+            using (Process process = new Process())
             {
-                owner.StartInfo = psi;
+                process.StartInfo = psi;
                 // The handlers run on thread-pool threads, so appends to the shared builder are
                 // serialized by capturedSync.
-                owner.OutputDataReceived += delegate (object s, DataReceivedEventArgs e)
+                process.OutputDataReceived += delegate (object s, DataReceivedEventArgs e)
                     { if (e.Data != null) { lock (capturedSync) { captured.AppendLine(e.Data); } } };
-                owner.ErrorDataReceived += delegate (object s, DataReceivedEventArgs e)
+                process.ErrorDataReceived += delegate (object s, DataReceivedEventArgs e)
                     { if (e.Data != null) { lock (capturedSync) { captured.AppendLine(e.Data); } } };
-                try { owner.Start(); }
+                try { process.Start(); }
                 catch (Exception x)
                 {
                     return Fail(Stage.Install, "Kurulum aracı başlatılamadı. Güvenlik yazılımınız " +
                         "çalıştırmayı engelliyor olabilir.", x.GetType().Name + ": " + x.Message, -1, true);
                 }
-                owner.BeginOutputReadLine();
-                owner.BeginErrorReadLine();
-                owner.WaitForExit();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+                process.WaitForExit();
                 // After the timeout-free WaitForExit, this call also waits for the asynchronous
                 // output handlers to finish. Only then is the captured text complete.
-                owner.WaitForExit();                // drains the async stdout/stderr queue
-                int code = owner.ExitCode;
+                process.WaitForExit();                // drains the async stdout/stderr queue
+                int code = process.ExitCode;
                 log.Log("Update.exe çıkış kodu: " + code);
                 string output;
                 // The lock is taken so the snapshot cannot race a late handler.
